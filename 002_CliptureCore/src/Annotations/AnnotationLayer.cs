@@ -65,3 +65,28 @@ public sealed record AnnotationLayer
         _ => this
     };
 }
+
+public enum AnnotationKind
+{
+    Rectangle,
+    Ellipse,
+    Line,
+    Arrow,
+    Freehand,
+    Mosaic,
+    Text,
+    Step
+}
+
+public enum AnnotationTool
+{
+    Select,
+    Rectangle,
+    Ellipse,
+    Line,
+    Arrow,
+    Pencil,
+    Mosaic,
+    Text,
+    Step
+}

@@ -14,3 +14,8 @@ public sealed record AnnotationStyle(
     /// </summary>
     public static AnnotationStyle Default { get; } = new(RgbaColor.SystemRed);
 }
+
+public readonly record struct RgbaColor(byte Red, byte Green, byte Blue, byte Alpha)
+{
+    public static RgbaColor SystemRed { get; } = new(255, 59, 48, 255);
+}

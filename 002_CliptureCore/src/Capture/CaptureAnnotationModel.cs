@@ -28,7 +28,8 @@ public sealed record CaptureToolbarItem(
     string Glyph,
     string ToolTip,
     bool IsDestructive = false,
-    bool DisplaysTitle = false)
+    bool DisplaysTitle = false,
+    bool IsDivider = false)
 {
     /// <summary>
     /// Null for buttons that are not drawing tools. The enum is reached through its namespace
@@ -46,4 +47,39 @@ public sealed record CaptureToolbarItem(
         CaptureToolbarItemId.Step => Annotations.AnnotationTool.Step,
         _ => null
     };
+}
+
+public enum CaptureMode
+{
+    Region,
+    Window
+}
+
+public enum CaptureToolbarGroup
+{
+    Annotation,
+    CaptureMode,
+    Output
+}
+
+public enum CaptureToolbarItemId
+{
+    Rectangle,
+    Ellipse,
+    Line,
+    Arrow,
+    Pencil,
+    Mosaic,
+    Text,
+    Step,
+    Undo,
+    RecognizeText,
+    Scroll,
+    Cancel,
+    Pin,
+    More,
+    Save,
+    Complete,
+    ScrollPause,
+    ScrollResume
 }

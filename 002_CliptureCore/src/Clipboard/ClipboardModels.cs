@@ -42,3 +42,20 @@ public sealed record ClipboardHistoryPage(
     bool HasMore);
 
 public sealed record ClipboardHistorySource(string ApplicationName, int ItemCount);
+
+public enum ClipboardItemKind
+{
+    Text,
+    Image,
+    Files
+}
+
+public enum ClipboardTextKind
+{
+    PlainText,
+    Url,
+    Json,
+    Color,
+    Markdown,
+    Code
+}

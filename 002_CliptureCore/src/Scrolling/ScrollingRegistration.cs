@@ -8,3 +8,10 @@ public readonly record struct ScrollingRegistration(
     int AddedRows = 0,
     int SeamRow = 0,
     double Confidence = 0);
+
+public enum ScrollingRegistrationKind
+{
+    Unchanged,
+    Moved,
+    Unreliable
+}

@@ -31,3 +31,9 @@ public sealed record AppSettings
     public int ClipboardRetentionDays { get; init; } = 365;
     public PixelRect? LastCaptureRegion { get; init; }
 }
+
+public enum ClipboardPanelMode
+{
+    Docked,
+    Popover
+}
