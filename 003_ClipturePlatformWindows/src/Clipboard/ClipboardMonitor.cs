@@ -18,7 +18,7 @@ public sealed class ClipboardMonitor : IDisposable
     /// Entries the app puts back on the clipboard carry this format, so they are skipped instead of
     /// being recorded twice.
     /// </summary>
-    private const string ReplayFormat = "net.brimevik.clipture.clipboard-history-replay";
+    internal const string ReplayFormat = "net.brimevik.clipture.clipboard-history-replay";
 
     private readonly NativeMessageWindow messageWindow;
     private readonly ClipboardHistoryRepository repository;
