@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
+using Clipture.App.Capture;
 using Clipture.App.Editor;
 using Clipture.App.Services;
 using Clipture.Core.Geometry;

@@ -95,20 +95,20 @@ public partial class AnnotationEditorWindow : Window
             case CaptureToolbarItemId.Undo:
                 canvas.Undo();
                 break;
-            case CaptureToolbarItemId.CloseEditor:
+            case CaptureToolbarItemId.Cancel:
                 Close();
                 break;
-            case CaptureToolbarItemId.PinToScreen:
+            case CaptureToolbarItemId.Pin:
                 onPin(canvas.CompositedImage());
                 Close();
                 break;
             case CaptureToolbarItemId.More:
                 ShowMoreMenu();
                 break;
-            case CaptureToolbarItemId.SaveImage:
+            case CaptureToolbarItemId.Save:
                 SaveImage();
                 break;
-            case CaptureToolbarItemId.EditorComplete:
+            case CaptureToolbarItemId.Complete:
                 Complete();
                 break;
         }

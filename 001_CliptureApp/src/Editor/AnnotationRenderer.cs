@@ -25,7 +25,7 @@ internal static class AnnotationRenderer
     {
         // Only badges with non-blank text are listed in the legend, sorted by number. Badges
         // without text are still drawn on the image but get no legend row.
-        var steps = layers.Where(layer => layer.Kind == AnnotationKind.StepBadge && !string.IsNullOrWhiteSpace(layer.Text)).OrderBy(layer => layer.Number).ToArray();
+        var steps = layers.Where(layer => layer.Kind == AnnotationKind.Step && !string.IsNullOrWhiteSpace(layer.Text)).OrderBy(layer => layer.Number).ToArray();
         var legendHeight = steps.Length == 0 ? 0 : RequiredLegendHeight(steps);
         var outputWidth = baseImage.PixelWidth + (steps.Length == 0 ? 0 : (int)StepLegendWidth);
         // The output is at least as tall as the legend, so a long legend extends the canvas below
@@ -122,7 +122,7 @@ internal static class AnnotationRenderer
             case AnnotationKind.Text:
                 DrawText(drawing, layer.Text, layer.Rect, layer.Style.FontSize, pen.Brush!);
                 break;
-            case AnnotationKind.StepBadge:
+            case AnnotationKind.Step:
                 var radius = isEditingStep ? EditingStepBadgeRadius : StepBadgeRadius;
                 // The digit size is capped by the badge radius. For example, radius 10 gives
                 // min(14, 11.5) = 11.5, and radius 13 gives min(18, 16.12) = 16.12.

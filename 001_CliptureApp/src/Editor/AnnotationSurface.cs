@@ -80,7 +80,7 @@ internal sealed class AnnotationSurface : Grid
         inlineLayerId = request.Layer.Id;
         inlineLayerIsNew = request.IsNew;
         Canvas.SetInlineEditingLayer(request.Layer.Id);
-        inlineEditor = request.Layer.Kind == AnnotationKind.StepBubble
+        inlineEditor = request.Layer.Kind == AnnotationKind.Step
             ? new StepBubbleTextBox { Text = request.Layer.Text, ToolTip = "输入标注说明" }
             : MakeTextEditor(request);
         inlineEditor.PreviewKeyDown += InlineEditor_PreviewKeyDown;
@@ -116,7 +116,7 @@ internal sealed class AnnotationSurface : Grid
         if (inlineEditor is null || inlineLayerId is not { } id) return;
         var layer = Canvas.Document.Find(id);
         if (layer is null) return;
-        if (layer.Kind == AnnotationKind.StepBubble && inlineEditor is StepBubbleTextBox editor)
+        if (layer.Kind == AnnotationKind.Step && inlineEditor is StepBubbleTextBox editor)
         {
             var bubbleCenterX = layer.Start.X * Canvas.Zoom;
             var bubbleCenterY = layer.Start.Y * Canvas.Zoom;
