@@ -69,6 +69,7 @@ public partial class CaptureOverlayWindow : Window
         Desktop.Source = frame.Bitmap;
         Toolbar.Items = CaptureToolbarItems.Capture;
         Toolbar.ItemInvoked += Toolbar_ItemInvoked;
+        RefreshUndo();
         Palette.StyleChanged += (_, style) => surface?.Canvas.ApplyStyle(style);
         SourceInitialized += (_, _) => FitToFrame();
         DpiChanged += (_, _) => FitToFrame();
