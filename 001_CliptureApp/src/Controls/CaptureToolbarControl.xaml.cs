@@ -50,7 +50,10 @@ public partial class CaptureToolbarControl : UserControl
                     Padding = new Thickness(8, 0, 8, 0),
                     FontSize = 15,
                     Background = Brushes.Transparent,
-                    BorderThickness = new Thickness(0)
+                    BorderThickness = new Thickness(0),
+                    // Keys stay with the window and the canvas, so Enter completes rather than
+                    // pressing the last button clicked.
+                    Focusable = false
                 };
                 button.Click += (_, _) => ItemInvoked?.Invoke(this, item);
                 buttons[item.Id] = button;
