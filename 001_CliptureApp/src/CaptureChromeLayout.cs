@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using Clipture.Core.Geometry;
 
 namespace Clipture.App;
 
@@ -124,6 +126,29 @@ internal static class CaptureChromeLayout
         Canvas.SetLeft(button, Clamp(requestedLeft, 8, canvasWidth - width - 8));
         Canvas.SetTop(button, Clamp(requestedTop, 8, canvasHeight - height - 8));
     }
+
+    /// <summary>
+    /// Lays the window over a rect of physical screen pixels, converted with the window's own DPI
+    /// scale, which it returns.
+    /// </summary>
+    public static double CoverScreenPixels(Window window, PixelRect bounds)
+    {
+        var scale = VisualTreeHelper.GetDpi(window).DpiScaleX;
+        window.Left = bounds.Left / scale;
+        window.Top = bounds.Top / scale;
+        window.Width = bounds.Width / scale;
+        window.Height = bounds.Height / scale;
+        return scale;
+    }
+
+    /// <summary>
+    /// A rect of physical screen pixels in the layout units of a canvas that covers origin.
+    /// </summary>
+    public static Rect ToLayout(PixelRect rect, PixelRect origin, double scale) => new(
+        (rect.Left - origin.Left) / scale,
+        (rect.Top - origin.Top) / scale,
+        rect.Width / scale,
+        rect.Height / scale);
 
     private static double Clamp(double value, double minimum, double maximum)
     {

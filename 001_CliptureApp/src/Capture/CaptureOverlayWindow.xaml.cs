@@ -85,11 +85,9 @@ public partial class CaptureOverlayWindow : Window
 
     private void FitToFrame()
     {
-        scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
-        Left = frame.PixelBounds.Left / scale;
-        Top = frame.PixelBounds.Top / scale;
-        Width = Root.Width = Desktop.Width = CanvasWidth;
-        Height = Root.Height = Desktop.Height = CanvasHeight;
+        scale = CaptureChromeLayout.CoverScreenPixels(this, frame.PixelBounds);
+        Root.Width = Desktop.Width = CanvasWidth;
+        Root.Height = Desktop.Height = CanvasHeight;
         surface?.SetZoom(1 / scale);
         UpdateChrome();
     }
@@ -98,11 +96,7 @@ public partial class CaptureOverlayWindow : Window
         frame.PixelBounds.Left + (int)Math.Floor(point.X * scale),
         frame.PixelBounds.Top + (int)Math.Floor(point.Y * scale));
 
-    private Rect ToLayout(PixelRect rect) => new(
-        (rect.Left - frame.PixelBounds.Left) / scale,
-        (rect.Top - frame.PixelBounds.Top) / scale,
-        rect.Width / scale,
-        rect.Height / scale);
+    private Rect ToLayout(PixelRect rect) => CaptureChromeLayout.ToLayout(rect, frame.PixelBounds, scale);
 
     private WindowCandidate? WindowAt(PixelPoint point) => windows
         .Where(window => WindowCaptureGeometry.Contains(window, point))
@@ -147,8 +141,13 @@ public partial class CaptureOverlayWindow : Window
         else if (selection is null && surface is null)
         {
             var window = WindowAt(point);
-            hover = window is null ? null : WindowBounds([window]);
-            UpdateChrome();
+            var hovered = window is null ? (PixelRect?)null : WindowBounds([window]);
+            // Most moves stay over the same window, so the chrome is rebuilt only when it changes.
+            if (hovered != hover)
+            {
+                hover = hovered;
+                UpdateChrome();
+            }
         }
     }
 

@@ -39,11 +39,9 @@ public partial class ColorPickerWindow : Window
 
     private void FitToFrame()
     {
-        scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
-        Left = frame.PixelBounds.Left / scale;
-        Top = frame.PixelBounds.Top / scale;
-        Width = Root.Width = Desktop.Width = frame.PixelBounds.Width / scale;
-        Height = Root.Height = Desktop.Height = frame.PixelBounds.Height / scale;
+        scale = CaptureChromeLayout.CoverScreenPixels(this, frame.PixelBounds);
+        Root.Width = Desktop.Width = Width;
+        Root.Height = Desktop.Height = Height;
     }
 
     private void ShowColorAt(Point position)

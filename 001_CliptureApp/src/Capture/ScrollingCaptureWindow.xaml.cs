@@ -1,14 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Clipture.Core.Capture;
 using Clipture.Core.Geometry;
 using Clipture.Core.Scrolling;
 using Clipture.Platform.Windows.Capture;
-using Clipture.Platform.Windows.Interop;
 
 namespace Clipture.App.Capture;
 
@@ -24,11 +22,7 @@ public partial class ScrollingCaptureWindow : Window
     private readonly DesktopCaptureService desktopCapture;
     private readonly ScrollableAutomationResolver resolver;
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(150) };
-    private readonly PixelRect screen = new(
-        NativeMethods.GetSystemMetrics(NativeMethods.SmXVirtualScreen),
-        NativeMethods.GetSystemMetrics(NativeMethods.SmYVirtualScreen),
-        NativeMethods.GetSystemMetrics(NativeMethods.SmCxVirtualScreen),
-        NativeMethods.GetSystemMetrics(NativeMethods.SmCyVirtualScreen));
+    private readonly PixelRect screen;
     private double scale = 1;
     private bool isPaused;
     private ScrollingCompositeBuilder? builder;
@@ -41,6 +35,7 @@ public partial class ScrollingCaptureWindow : Window
         this.request = request;
         this.desktopCapture = desktopCapture;
         this.resolver = resolver;
+        screen = desktopCapture.VirtualScreenBounds;
         InitializeComponent();
         // Without a scrollable element there is nothing to scroll by itself; scrolling by hand is
         // still stitched.
@@ -61,17 +56,10 @@ public partial class ScrollingCaptureWindow : Window
 
     private void FitToScreen()
     {
-        scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
-        Left = screen.Left / scale;
-        Top = screen.Top / scale;
-        Width = Root.Width = CanvasWidth;
-        Height = Root.Height = CanvasHeight;
-        var region = new Rect(
-            (request.Region.Left - screen.Left) / scale,
-            (request.Region.Top - screen.Top) / scale,
-            request.Region.Width / scale,
-            request.Region.Height / scale);
-        var outline = Rect.Inflate(region, 3, 3);
+        scale = CaptureChromeLayout.CoverScreenPixels(this, screen);
+        Root.Width = CanvasWidth;
+        Root.Height = CanvasHeight;
+        var outline = Rect.Inflate(CaptureChromeLayout.ToLayout(request.Region, screen, scale), 3, 3);
         Canvas.SetLeft(RegionFrame, outline.Left);
         Canvas.SetTop(RegionFrame, outline.Top);
         RegionFrame.Width = outline.Width;

@@ -153,7 +153,7 @@ internal sealed class AnnotationCanvas : FrameworkElement
 
         if (selectedId is { } id && Document.Find(id) is { } selected)
         {
-            var outline = new Pen(new SolidColorBrush(Color.FromRgb(0, 122, 255)), 1 / Zoom) { DashStyle = DashStyles.Dash };
+            var outline = new Pen((Brush)FindResource("AccentBrush"), 1 / Zoom) { DashStyle = DashStyles.Dash };
             var bounds = AnnotationRenderer.ToRect(selected.SelectionBounds);
             bounds.Inflate(3 / Zoom, 3 / Zoom);
             context.DrawRectangle(null, outline, bounds);
@@ -226,7 +226,7 @@ internal sealed class AnnotationCanvas : FrameworkElement
         else
         {
             stroke?.Add(point);
-            var layer = tool switch
+            var shape = tool switch
             {
                 AnnotationTool.Ellipse => AnnotationLayer.Shape(AnnotationKind.Ellipse, CanvasRect.FromPoints(pressPoint, point), style),
                 AnnotationTool.Mosaic => AnnotationLayer.Shape(AnnotationKind.Mosaic, CanvasRect.FromPoints(pressPoint, point), style),
@@ -235,15 +235,18 @@ internal sealed class AnnotationCanvas : FrameworkElement
                 AnnotationTool.Pencil => AnnotationLayer.Freehand(stroke!, style),
                 _ => AnnotationLayer.Shape(AnnotationKind.Rectangle, CanvasRect.FromPoints(pressPoint, point), style)
             };
+            // The layer keeps the id it got on the first move, so the whole drag is one layer.
+            var layer = drawing is null ? shape : shape with { Id = drawing.Id };
             if (drawing is null)
             {
-                drawing = Document.AddDuringInteraction(layer);
+                Document.AddDuringInteraction(layer);
             }
             else
             {
-                Document.ReplaceDuringInteraction(layer with { Id = drawing.Id });
-                drawing = layer with { Id = drawing.Id };
+                Document.ReplaceDuringInteraction(layer);
             }
+
+            drawing = layer;
         }
 
         InvalidateVisual();

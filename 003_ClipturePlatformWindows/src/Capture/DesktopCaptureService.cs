@@ -14,13 +14,16 @@ namespace Clipture.Platform.Windows.Capture;
 /// </summary>
 public sealed class DesktopCaptureService
 {
+    /// <summary>The rect of all monitors together.</summary>
+    public PixelRect VirtualScreenBounds => new(
+        NativeMethods.GetSystemMetrics(NativeMethods.SmXVirtualScreen),
+        NativeMethods.GetSystemMetrics(NativeMethods.SmYVirtualScreen),
+        NativeMethods.GetSystemMetrics(NativeMethods.SmCxVirtualScreen),
+        NativeMethods.GetSystemMetrics(NativeMethods.SmCyVirtualScreen));
+
     public FrozenDesktopFrame CaptureVirtualDesktop()
     {
-        var bounds = new PixelRect(
-            NativeMethods.GetSystemMetrics(NativeMethods.SmXVirtualScreen),
-            NativeMethods.GetSystemMetrics(NativeMethods.SmYVirtualScreen),
-            NativeMethods.GetSystemMetrics(NativeMethods.SmCxVirtualScreen),
-            NativeMethods.GetSystemMetrics(NativeMethods.SmCyVirtualScreen));
+        var bounds = VirtualScreenBounds;
         return new FrozenDesktopFrame(CaptureRegion(bounds), bounds);
     }
 
