@@ -38,6 +38,9 @@ public class ScrollingTests
         Assert.True(builder.Append(second, moved.AddedRows, moved.SeamRow));
         var next = ScrollingFrameRegistrar.Register(second, third, expectedRows: 70);
         Assert.Equal(70, next.AddedRows);
+        // The scrolling window searches again when an estimate's confidence is under one half.
+        Assert.True(next.Confidence >= 0.5);
+        Assert.True(ScrollingFrameRegistrar.Register(second, third, expectedRows: 85).Confidence < 0.5);
         Assert.True(builder.Append(third, next.AddedRows, next.SeamRow));
 
         Assert.Equal(page.CropRows(0, 310).Pixels, builder.Build().Pixels);

@@ -202,7 +202,7 @@ public partial class CaptureOverlayWindow : Window
         Select(null);
     }
 
-    private void Window_KeyDown(object sender, KeyEventArgs e)
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (surface?.IsEditingText == true || RecognizedText.IsKeyboardFocusWithin && e.Key != Key.Escape)
         {

@@ -1,12 +1,14 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Clipture.Core.Capture;
 using Clipture.Core.Geometry;
 using Clipture.Core.Scrolling;
 using Clipture.Platform.Windows.Capture;
+using Clipture.Platform.Windows.Interop;
 
 namespace Clipture.App.Capture;
 
@@ -42,7 +44,12 @@ public partial class ScrollingCaptureWindow : Window
         isPaused = !resolver.Resolve(request.Region);
         Toolbar.Items = CaptureToolbarItems.Scrolling(isPaused);
         Toolbar.ItemInvoked += Toolbar_ItemInvoked;
-        SourceInitialized += (_, _) => FitToScreen();
+        SourceInitialized += (_, _) =>
+        {
+            // The toolbar can sit over the region, so the window keeps itself out of its frames.
+            NativeMethods.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, NativeMethods.WdaExcludeFromCapture);
+            FitToScreen();
+        };
         DpiChanged += (_, _) => FitToScreen();
         timer.Tick += (_, _) => TakeFrame();
         Loaded += (_, _) => timer.Start();
@@ -95,6 +102,12 @@ public partial class ScrollingCaptureWindow : Window
         }
 
         var registration = ScrollingFrameRegistrar.Register(previous, frame, expectedRows, relaxationLevel);
+        if (registration is { Kind: ScrollingRegistrationKind.Moved, AddedRows: > 1, Confidence: < 0.5 } && expectedRows is not null)
+        {
+            // The estimate does not fit what moved: measure the distance by search instead.
+            registration = ScrollingFrameRegistrar.Register(previous, frame, null, relaxationLevel);
+        }
+
         if (registration.Kind == ScrollingRegistrationKind.Unreliable)
         {
             // The frame is dropped; the next one is compared a little more loosely.
@@ -143,8 +156,10 @@ public partial class ScrollingCaptureWindow : Window
             return;
         }
 
-        var height = request.Region.Height;
-        var next = ScrollingPositionMath.NextPercent(state.VerticalPercent, state.VerticalViewSize, height, height * ScrollingPositionMath.PageFraction);
+        // Percentages count rows of the scrolled element's own viewport; each step asks for a
+        // share of the region, which is what the next frame must overlap.
+        var height = resolver.ViewportHeight;
+        var next = ScrollingPositionMath.NextPercent(state.VerticalPercent, state.VerticalViewSize, height, request.Region.Height * ScrollingPositionMath.PageFraction);
         if (next is { } percent && resolver.TrySetVerticalPercent(percent))
         {
             var after = resolver.ReadState();

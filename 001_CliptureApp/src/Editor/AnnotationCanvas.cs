@@ -314,7 +314,9 @@ internal sealed class AnnotationCanvas : FrameworkElement
 
     private CanvasRect OneLineRect(CanvasPoint point)
     {
-        var height = Math.Ceiling(style.FontSize * 1.4);
+        // One line (1.4 × the font size) plus the inline editor's 4-unit padding and 1-unit border
+        // above and below, so the first line is not clipped while it is typed.
+        var height = Math.Ceiling(style.FontSize * 1.4) + 2 * (4 + 1);
         var width = Math.Min(BaseImage.PixelWidth, Math.Max(120, style.FontSize * 6));
         return new CanvasRect(
             Math.Clamp(point.X, 0, Math.Max(0, BaseImage.PixelWidth - width)),

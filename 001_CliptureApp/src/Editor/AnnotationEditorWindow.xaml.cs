@@ -241,10 +241,11 @@ public partial class AnnotationEditorWindow : Window
         // Refresh the layout first so the scroll extent matches the new canvas size. Otherwise the
         // offsets below would be clamped to the old extent.
         Viewport.UpdateLayout();
-        // Keeps the image point under the cursor fixed. At zoom 1 with the cursor at canvas x 200
-        // and viewport x 100, zooming to 1.12 scrolls to 200 × 1.12 − 100 = 124.
-        Viewport.ScrollToHorizontalOffset(imageX * newZoom - viewportOffset.X);
-        Viewport.ScrollToVerticalOffset(imageY * newZoom - viewportOffset.Y);
+        // Keeps the image point under the cursor fixed. The canvas sits after CanvasHost's 14-unit
+        // margin, so at zoom 1 with the cursor at canvas x 200 and viewport x 100, zooming to
+        // 1.12 scrolls to 14 + 200 × 1.12 − 100 = 138.
+        Viewport.ScrollToHorizontalOffset(CanvasHost.Margin.Left + imageX * newZoom - viewportOffset.X);
+        Viewport.ScrollToVerticalOffset(CanvasHost.Margin.Top + imageY * newZoom - viewportOffset.Y);
         e.Handled = true;
     }
 }

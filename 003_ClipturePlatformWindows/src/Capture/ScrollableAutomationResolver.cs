@@ -12,6 +12,12 @@ public sealed class ScrollableAutomationResolver
     private const double BottomPercent = 99.8;
     private ScrollPattern? scroll;
 
+    /// <summary>
+    /// The scrolled element's visible height in physical pixels, which its scroll percentages
+    /// are measured against.
+    /// </summary>
+    public int ViewportHeight { get; private set; }
+
     public bool Resolve(PixelRect region)
     {
         scroll = null;
@@ -29,6 +35,7 @@ public sealed class ScrollableAutomationResolver
                     candidate.Current.VerticallyScrollable)
                 {
                     scroll = candidate;
+                    ViewportHeight = (int)Math.Round(element.Current.BoundingRectangle.Height);
                     return true;
                 }
 

@@ -24,6 +24,7 @@ public static class NativeMethods
     public const uint CaptureBlt = 0x40000000;
     public const uint InputKeyboard = 1;
     public const uint KeyEventKeyUp = 0x0002;
+    public const uint WdaExcludeFromCapture = 0x00000011;
 
     public delegate bool EnumWindowsProc(nint window, nint lParam);
 
@@ -127,6 +128,10 @@ public static class NativeMethods
 
     [DllImport("user32.dll")]
     public static extern nint GetForegroundWindow();
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool SetWindowDisplayAffinity(nint window, uint affinity);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using global::Windows.Graphics.Imaging;
@@ -22,8 +23,49 @@ public sealed class LocalOcrService : IDisposable
 
         using var bitmap = ToSoftwareBitmap(image);
         var result = await engine.RecognizeAsync(bitmap);
-        return string.Join("\n", result.Lines.Select(line => line.Text));
+        return string.Join("\n", result.Lines.Select(line => JoinWords(line.Words)));
     }
+
+    /// <summary>
+    /// The engine gives each CJK character as a word of its own, so a space goes only where
+    /// neither side of the join is CJK: "你好世界" stays whole and "hello world" keeps its space.
+    /// </summary>
+    private static string JoinWords(IEnumerable<OcrWord> words)
+    {
+        var text = new StringBuilder();
+        string? previous = null;
+        foreach (var word in words.Select(word => word.Text).Where(word => word.Length > 0))
+        {
+            if (previous is not null)
+            {
+                Rune.DecodeLastFromUtf16(previous, out var last, out _);
+                Rune.DecodeFromUtf16(word, out var first, out _);
+                if (!IsCjk(last) && !IsCjk(first))
+                {
+                    text.Append(' ');
+                }
+            }
+
+            text.Append(word);
+            previous = word;
+        }
+
+        return text.ToString();
+    }
+
+    /// <summary>
+    /// Hangul jamo; radicals, CJK punctuation, kana, bopomofo and ideographs (U+2E80 to U+9FFF);
+    /// hangul syllables, compatibility ideographs and forms, full-width forms, and the ideograph
+    /// planes.
+    /// </summary>
+    private static bool IsCjk(Rune rune) => rune.Value is
+        >= 0x1100 and <= 0x11FF or
+        >= 0x2E80 and <= 0x9FFF or
+        >= 0xAC00 and <= 0xD7AF or
+        >= 0xF900 and <= 0xFAFF or
+        >= 0xFE30 and <= 0xFE4F or
+        >= 0xFF00 and <= 0xFFEF or
+        >= 0x20000 and <= 0x3FFFF;
 
     private static SoftwareBitmap ToSoftwareBitmap(BitmapSource image)
     {
