@@ -94,14 +94,15 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// The field takes the combination pressed in it, written as HotkeyGesture writes it; one that
-    /// HotkeyGesture refuses is explained and not applied. Tab still moves between fields.
+    /// HotkeyGesture refuses is explained and not applied. Tab and Shift+Tab still move between
+    /// fields.
     /// </summary>
     private void RecordHotkey(TextBox box, Func<AppSettings, string, AppSettings> update)
     {
         box.PreviewKeyDown += (_, e) =>
         {
             var key = e.Key == Key.System ? e.SystemKey : e.Key;
-            if (key == Key.Tab && Keyboard.Modifiers == ModifierKeys.None)
+            if (key == Key.Tab && Keyboard.Modifiers is ModifierKeys.None or ModifierKeys.Shift)
             {
                 return;
             }
@@ -121,7 +122,6 @@ public partial class SettingsWindow : Window
             {
                 >= Key.A and <= Key.Z => key.ToString(),
                 >= Key.D0 and <= Key.D9 => ((char)('0' + (key - Key.D0))).ToString(),
-                >= Key.NumPad0 and <= Key.NumPad9 => ((char)('0' + (key - Key.NumPad0))).ToString(),
                 _ => key.ToString()
             });
             try

@@ -26,11 +26,12 @@ public class ClipboardTextAnalysisTests
     [Fact]
     public void AnalysisPreparesTheTextForDisplay()
     {
-        var json = ClipboardTextAnalysis.Analyze("{\"a\":1}");
+        var json = ClipboardTextAnalysis.Analyze("{\"名字\":\"张三\",\"html\":\"<b>&\"}");
         var url = ClipboardTextAnalysis.Analyze(" https://example.com ");
         var color = ClipboardTextAnalysis.Analyze(" #abc ");
 
-        Assert.Equal("{\n  \"a\": 1\n}", json.DisplayText.ReplaceLineEndings("\n"));
+        // Characters show as written, not as escape codes.
+        Assert.Equal("{\n  \"名字\": \"张三\",\n  \"html\": \"<b>&\"\n}", json.DisplayText.ReplaceLineEndings("\n"));
         Assert.True(json.UsesMonospacedFont);
         Assert.Equal(new Uri("https://example.com"), url.Url);
         Assert.Equal(" https://example.com ", url.DisplayText);

@@ -62,12 +62,17 @@ public sealed class StorageTests : IDisposable
         await repository.AddAsync(Text("same", "notepad", 1));
         await repository.AddAsync(Text("other", "notepad", 2));
         await repository.AddAsync(Text("same", "code", 3));
+        // The same path copied as a file and as text stays two entries.
+        await repository.AddAsync(new ClipboardCapture(ClipboardItemKind.Files, "a.txt", null!, null, [@"C:\a.txt"], "explorer", Start.AddMinutes(4)));
+        await repository.AddAsync(Text(@"C:\a.txt", "notepad", 5));
 
         var items = await Query(new ClipboardHistoryQuery());
 
-        Assert.Equal(["same", "other"], items.Select(item => item.Text));
-        Assert.Equal("code", items[0].SourceApplication);
-        Assert.Equal(Start.AddMinutes(3), items[0].CreatedAt);
+        Assert.Equal([@"C:\a.txt", @"C:\a.txt", "same", "other"], items.Select(item => item.Text));
+        Assert.Equal([ClipboardItemKind.Text, ClipboardItemKind.Files], items.Take(2).Select(item => item.Kind));
+        Assert.Equal("explorer", items[1].SourceApplication);
+        Assert.Equal("code", items[2].SourceApplication);
+        Assert.Equal(Start.AddMinutes(3), items[2].CreatedAt);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -72,7 +73,12 @@ public sealed record ClipboardTextAnalysis(
         try
         {
             using var document = JsonDocument.Parse(text);
-            formatted = JsonSerializer.Serialize(document.RootElement, new JsonSerializerOptions { WriteIndented = true });
+            // The text is only shown, so characters stay as written rather than escaped.
+            formatted = JsonSerializer.Serialize(document.RootElement, new JsonSerializerOptions
+            {
+                WriteIndented = true,
+                Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+            });
             return true;
         }
         catch (JsonException)

@@ -44,15 +44,15 @@ public sealed class ClipboardHistoryRepository
     }
 
     /// <summary>
-    /// A copy whose content is already stored moves that entry to the top instead of adding
-    /// another.
+    /// A copy whose kind and content are already stored moves that entry to the top instead of
+    /// adding another; the same content copied as another kind is an entry of its own.
     /// </summary>
     public async Task AddAsync(ClipboardCapture capture)
     {
         var files = capture.Files ?? [];
         var text = capture.Kind == ClipboardItemKind.Files ? string.Join('\n', files) : capture.Text ?? string.Empty;
         var content = capture.Kind == ClipboardItemKind.Image ? capture.ImagePng ?? [] : Encoding.UTF8.GetBytes(text);
-        var hash = Convert.ToHexString(SHA256.HashData(content));
+        var hash = $"{capture.Kind}:{Convert.ToHexString(SHA256.HashData(content))}";
         var source = capture.SourceApplication ?? string.Empty;
 
         await using var connection = await OpenAsync();
