@@ -677,9 +677,10 @@ public partial class App : System.Windows.Application
                 DiagnosticLog.Write(dataPaths, "SaveSettings", exception);
             }
 
-            // IOException maps to the data-folder message. UnauthorizedAccessException and
-            // InvalidOperationException both map to the login-startup message.
-            return exception is IOException
+            // IOException, or any failure while login startup was left unchanged, maps to the
+            // data-folder message. Otherwise UnauthorizedAccessException and
+            // InvalidOperationException map to the login-startup message.
+            return exception is IOException || previous.LaunchAtLogin == updated.LaunchAtLogin
                 ? "设置保存失败，请检查当前用户的本地数据目录。"
                 : "Windows 没有接受登录启动设置，请稍后重试。";
         }

@@ -247,9 +247,9 @@ internal static class AnnotationRenderer
         {
             TextAlignment = TextAlignment.Center
         };
-        // Centering uses the measured text box, so the digit sits in the middle of the circle for
-        // any number of digits.
-        drawing.DrawText(formatted, new Point(center.X - formatted.Width / 2, center.Y - formatted.Height / 2));
+        // Centre alignment with no MaxTextWidth centres the line on the origin's x, and the
+        // measured height centres it on y, so any number of digits sits in the middle of the circle.
+        drawing.DrawText(formatted, new Point(center.X, center.Y - formatted.Height / 2));
     }
 
     private static void DrawLegend(DrawingContext drawing, IReadOnlyList<AnnotationLayer> steps, Rect frame)
