@@ -91,7 +91,7 @@ public static class ScrollingFrameRegistrar
         }
 
         var ranked = scores
-            .Where(candidate => double.IsFinite(candidate.Score))
+            .Where(candidate => candidate.Score < double.MaxValue)
             .OrderBy(candidate => candidate.Score)
             .ToArray();
         if (ranked.Length == 0)
