@@ -138,7 +138,7 @@ public class AnnotationTests
         Assert.Equal(end, tip);
         Assert.True(wing.X < end.X && otherWing.X < end.X);
         Assert.Equal(-wing.Y, otherWing.Y, 6);
-        Assert.True(wide.Item1.X < wing.X);
+        Assert.True(wide.Wing.X < wing.X);
         Assert.Empty(AnnotationGeometry.ArrowHeads(end, end, 4));
     }
 }

@@ -88,16 +88,16 @@ internal static class AnnotationRenderer
                 break;
             case AnnotationKind.Arrow:
                 drawing.DrawLine(pen, ToPoint(layer.Start), ToPoint(layer.End));
-                foreach (var triangle in AnnotationGeometry.ArrowHeads(layer.Start, layer.End, layer.Style.LineWidth))
+                foreach (var head in AnnotationGeometry.ArrowHeads(layer.Start, layer.End, layer.Style.LineWidth))
                 {
                     var figure = new StreamGeometry();
                     using (var context = figure.Open())
                     {
                         // Each arrowhead is an open, unfilled two-segment outline, stroked with
                         // the same rounded pen as the shaft.
-                        context.BeginFigure(ToPoint(triangle.Item1), false, false);
-                        context.LineTo(ToPoint(triangle.Item2), true, false);
-                        context.LineTo(ToPoint(triangle.Item3), true, false);
+                        context.BeginFigure(ToPoint(head.Wing), false, false);
+                        context.LineTo(ToPoint(head.Tip), true, false);
+                        context.LineTo(ToPoint(head.OtherWing), true, false);
                     }
                     figure.Freeze();
                     drawing.DrawGeometry(null, pen, figure);
@@ -180,19 +180,19 @@ internal static class AnnotationRenderer
                     }
                 }
                 var mean = (
-                    (byte)(blue / count),
-                    (byte)(green / count),
-                    (byte)(red / count),
-                    (byte)(alpha / count));
+                    Blue: (byte)(blue / count),
+                    Green: (byte)(green / count),
+                    Red: (byte)(red / count),
+                    Alpha: (byte)(alpha / count));
                 for (var y = yy; y < maxY; y++)
                 {
                     for (var x = xx; x < maxX; x++)
                     {
                         var offset = y * stride + x * 4;
-                        pixels[offset] = mean.Item1;
-                        pixels[offset + 1] = mean.Item2;
-                        pixels[offset + 2] = mean.Item3;
-                        pixels[offset + 3] = mean.Item4;
+                        pixels[offset] = mean.Blue;
+                        pixels[offset + 1] = mean.Green;
+                        pixels[offset + 2] = mean.Red;
+                        pixels[offset + 3] = mean.Alpha;
                     }
                 }
             }

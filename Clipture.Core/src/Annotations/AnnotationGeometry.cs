@@ -64,7 +64,7 @@ public static class AnnotationGeometry
     /// One (wing, tip, wing) triple per head with the tip at end; the wings lengthen with the line
     /// width. A zero-length arrow has no direction and so no head.
     /// </summary>
-    public static IReadOnlyList<(CanvasPoint, CanvasPoint, CanvasPoint)> ArrowHeads(CanvasPoint start, CanvasPoint end, double lineWidth)
+    public static IReadOnlyList<(CanvasPoint Wing, CanvasPoint Tip, CanvasPoint OtherWing)> ArrowHeads(CanvasPoint start, CanvasPoint end, double lineWidth)
     {
         var dx = end.X - start.X;
         var dy = end.Y - start.Y;
