@@ -112,8 +112,8 @@ internal static class CaptureChromeLayout
         button.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         var width = button.ActualWidth > 0 ? button.ActualWidth : button.DesiredSize.Width;
         var height = button.ActualHeight > 0 ? button.ActualHeight : button.DesiredSize.Height;
-        var right = selection.Right + 12;
-        var left = selection.Left - 12 - width;
+        var right = selection.Right + SelectionGap;
+        var left = selection.Left - SelectionGap - width;
         // Tries right of the selection, then left, then inside its right edge; the button is
         // vertically centred on the selection's top edge.
         var requestedLeft = right + width <= canvasWidth - 8

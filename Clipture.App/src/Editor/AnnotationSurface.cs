@@ -120,9 +120,9 @@ internal sealed class AnnotationSurface : Grid
         {
             var bubbleCenterX = layer.Start.X * Canvas.Zoom;
             var bubbleCenterY = layer.Start.Y * Canvas.Zoom;
-            // Step bubble radius is 13 units scaled by zoom, and the editor sits 2 pixels beyond
-            // its edge.
-            var radius = 13 * Canvas.Zoom;
+            // The badge is drawn at its editing radius while it is edited, here scaled by zoom, and
+            // the editor sits 2 pixels beyond its edge.
+            var radius = AnnotationRenderer.EditingStepBadgeRadius * Canvas.Zoom;
             var rightSpace = Width - bubbleCenterX - radius - 2;
             var leftSpace = bubbleCenterX - radius - 2;
             // Prefers the right side whenever it has room for the widest editor (280) or at least
