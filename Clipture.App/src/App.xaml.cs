@@ -367,7 +367,7 @@ public partial class App : System.Windows.Application
                 settings.ClipboardPanelMode);
             if (action is not null)
             {
-                ShowClipboardHistory(action == ClipboardPanelMode.Popover ? (System.Drawing.Point?)Cursor.Position : null);
+                ShowClipboardHistory(action == ClipboardPanelMode.Popover ? Cursor.Position : null);
             }
         };
 

@@ -50,9 +50,8 @@ public sealed class ScrollingCompositeBuilder
         return true;
     }
 
-    private bool RemoveTailRows(int rowCount)
+    private bool RemoveTailRows(int rowsToRemove)
     {
-        var rowsToRemove = rowCount;
         // Drops whole trailing segments first, then shortens the last survivor; returns false only
         // if fewer rows exist than requested.
         while (rowsToRemove > 0 && segments.Count > 0)

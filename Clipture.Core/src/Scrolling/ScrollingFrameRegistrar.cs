@@ -203,8 +203,7 @@ public static class ScrollingFrameRegistrar
             }
 
             const int stride = 2;
-            var horizontalInset = Math.Max(2, Width / 18);
-            var minimumX = horizontalInset;
+            var minimumX = Math.Max(2, Width / 18);
             var maximumX = Math.Max(minimumX + 1, Width - Math.Max(3, Width / 12));
             var weightedDifference = 0.0;
             var weight = 0.0;
@@ -247,8 +246,7 @@ public static class ScrollingFrameRegistrar
                 return double.MaxValue;
             }
 
-            var horizontalInset = Math.Max(2, Width / 18);
-            var minimumX = horizontalInset;
+            var minimumX = Math.Max(2, Width / 18);
             var maximumX = Math.Max(minimumX + 1, Width - Math.Max(3, Width / 12));
             var xRange = maximumX - minimumX;
             if (xRange < 24)
@@ -363,8 +361,7 @@ public static class ScrollingFrameRegistrar
                 return minimumOriginalWindow;
             }
 
-            var horizontalInset = Math.Max(2, Width / 18);
-            var minimumX = horizontalInset;
+            var minimumX = Math.Max(2, Width / 18);
             var maximumX = Math.Max(minimumX + 1, Width - Math.Max(3, Width / 12));
             // Candidates run from a third of the overlap to just before its end.
             var minimumWindow = Math.Max(3, alignmentShift / 3);
