@@ -25,7 +25,7 @@ public static class ScrollingFrameRegistrar
         // Frames of different size, or shorter than 48 rows, are never compared.
         if (previous.Width != next.Width || previous.Height != next.Height || previous.Height < 48)
         {
-            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable, 0, 0, 0);
+            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable);
         }
 
         var original = GraySample.Create(previous);
@@ -39,10 +39,7 @@ public static class ScrollingFrameRegistrar
         if (noMovementScore <= 1.4)
         {
             return new ScrollingRegistration(
-                expectedRows is > 1 ? ScrollingRegistrationKind.Moved : ScrollingRegistrationKind.Unchanged,
-                0,
-                0,
-                0);
+                expectedRows is > 1 ? ScrollingRegistrationKind.Moved : ScrollingRegistrationKind.Unchanged);
         }
 
         const int minimumOriginalRows = 2;
@@ -56,7 +53,7 @@ public static class ScrollingFrameRegistrar
         // Very short samples can leave no shift to try.
         if (maximumSampleRows < minimumSampleRows)
         {
-            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable, 0, 0, 0);
+            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable);
         }
 
         // With a known scroll distance there is no search. Confidence is the gain over no
@@ -87,7 +84,7 @@ public static class ScrollingFrameRegistrar
 
         if (scores.Count == 0)
         {
-            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable, 0, 0, 0);
+            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable);
         }
 
         var ranked = scores
@@ -96,7 +93,7 @@ public static class ScrollingFrameRegistrar
             .ToArray();
         if (ranked.Length == 0)
         {
-            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable, 0, 0, 0);
+            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable);
         }
 
         var best = ranked[0];
@@ -123,7 +120,7 @@ public static class ScrollingFrameRegistrar
         var isUniqueSolution = uniquenessMargin >= Math.Max(0.8, best.Score * 0.055);
         if (!hasConfidentMovement || !isUniqueSolution)
         {
-            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable, 0, 0, 0);
+            return new ScrollingRegistration(ScrollingRegistrationKind.Unreliable);
         }
 
         var seamRow = original.BestSeamRow(current, alignmentRows);
