@@ -1,6 +1,6 @@
 namespace Clipture.Core.Capture;
 
-/// <summary>截图工具栏按鈕定义。</summary>
+/// <summary>截图工具栏按钮定义。</summary>
 public static class CaptureToolbarItems
 {
     /// <summary>
@@ -10,7 +10,7 @@ public static class CaptureToolbarItems
     /// </summary>
     public static IReadOnlyList<CaptureToolbarItem> Scrolling(bool isPaused) =>
     [
-        new CaptureToolbarItem(isPaused ? CaptureToolbarItemId.ScrollResume : CaptureToolbarItemId.ScrollPause, CaptureToolbarGroup.CaptureMode, isPaused ? "继续滚动" : "暂停滚动", isPaused ? "▶" : "Ⅱ", isPaused ? "继续自动滚动" : "暂停自动滚动", false, true),
+        new CaptureToolbarItem(isPaused ? CaptureToolbarItemId.ScrollResume : CaptureToolbarItemId.ScrollPause, CaptureToolbarGroup.CaptureMode, isPaused ? "继续滚动" : "暂停滚动", isPaused ? "▶" : "Ⅱ", isPaused ? "继续自动滚动" : "暂停自动滚动", DisplaysTitle: true),
         Cancel,
         Complete with { ToolTip = "完成并复制长截图  Enter" }
     ];
