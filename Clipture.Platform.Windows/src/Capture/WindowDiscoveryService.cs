@@ -223,9 +223,9 @@ public sealed class WindowDiscoveryService
             surfaceCenterY <= primary.Bottom
             ? 1_000_000d
             : 0d;
-        var centerX = primary.Left + primary.Width / 2d - surfaceCenterX;
-        var centerY = primary.Top + primary.Height / 2d - surfaceCenterY;
-        return contains + overlap - Math.Sqrt(centerX * centerX + centerY * centerY);
+        var centerOffsetX = primary.Left + primary.Width / 2d - surfaceCenterX;
+        var centerOffsetY = primary.Top + primary.Height / 2d - surfaceCenterY;
+        return contains + overlap - Math.Sqrt(centerOffsetX * centerOffsetX + centerOffsetY * centerOffsetY);
     }
 
     /// <summary>
