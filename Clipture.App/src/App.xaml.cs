@@ -362,12 +362,12 @@ public partial class App : System.Windows.Application
 
             // A null result means a left click opens nothing. Popover mode anchors the panel at
             // the cursor.
-            var action = TrayIconInteractionPolicy.HistoryMode(
+            var mode = TrayIconInteractionPolicy.HistoryMode(
                 settings.ClipboardHistoryEnabled,
                 settings.ClipboardPanelMode);
-            if (action is not null)
+            if (mode is not null)
             {
-                ShowClipboardHistory(action == ClipboardPanelMode.Popover ? Cursor.Position : null);
+                ShowClipboardHistory(mode == ClipboardPanelMode.Popover ? Cursor.Position : null);
             }
         };
 
